@@ -24,7 +24,7 @@ namespace SdaWindowsClient
         /// <param name="canExecute">A bool property to tell if the command can execute</param>
         /// <param name="source">Element which implements INotifyPropertyChanged to subscribe to for updates on property specified in CanExecute</param>
         /// <param name="propertiesAffectingCanExecute">properties by name affecting the canExecute state</param>
-        public CommandHandler(Action action, Func<bool> canExecute, System.ComponentModel.INotifyPropertyChanged source, IEnumerable<string> propertiesAffectingCanExecute)
+        public CommandHandler(Action action, Func<bool> canExecute, System.ComponentModel.INotifyPropertyChanged source = null, IEnumerable<string> propertiesAffectingCanExecute = null)
         {
             // Subscribing ties this handler's lifetime to source's, because source holds a
             // reference to it through the event.

@@ -24,6 +24,9 @@ namespace SdaWindowsClient
             {
                 if (_connectionLog == null)
                 {
+                    // Client.exe.config's file appender writes into %property{LogFolder}, the
+                    // folder that GetLogFiles reads.
+                    GlobalContext.Properties["LogFolder"] = LogFolder;
                     _connectionLog = LogManager.GetLogger("SdaWindowsClient.Connection");
                 }
                 return _connectionLog;
@@ -108,7 +111,9 @@ namespace SdaWindowsClient
         {
             // Throws if the edition's log folder does not exist. The exception reaches the callers
             // of ZipLogFiles and ClearLogFiles.
-            return Directory.EnumerateFiles(Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), SdaExtensionUtils.IsSelsatiaVersion ? Path.Combine("Selsatia", "QuadeRix", "Logging") : Path.Combine("SecureDeviceAccess", "Logs")));
+            return Directory.EnumerateFiles(LogFolder);
         }
+
+        private static string LogFolder => Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), SdaExtensionUtils.IsSelsatiaVersion ? Path.Combine("Selsatia", "QuadeRix", "Logging") : Path.Combine("SecureDeviceAccess", "Logs"));
     }
 }

@@ -77,6 +77,40 @@ namespace SdaWindowsClient.Annotations
     }
 
     /// <summary>
+    /// Indicates that the marked symbol is used implicitly (e.g. through reflection or serialization),
+    /// so it is not reported as unused
+    /// </summary>
+    [AttributeUsage(AttributeTargets.All, AllowMultiple = false, Inherited = true)]
+    public sealed class UsedImplicitlyAttribute : Attribute
+    {
+    }
+
+    /// <summary>
+    /// Applied to an attribute: symbols that carry that attribute count as used implicitly
+    /// </summary>
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = false, Inherited = true)]
+    public sealed class MeansImplicitUseAttribute : Attribute
+    {
+    }
+
+    /// <summary>
+    /// Indicates that the marked method raises PropertyChanged of an INotifyPropertyChanged type
+    /// for the property named by its argument
+    /// </summary>
+    [AttributeUsage(AttributeTargets.Method, AllowMultiple = false, Inherited = true)]
+    public sealed class NotifyPropertyChangedInvocatorAttribute : Attribute
+    {
+    }
+
+    /// <summary>
+    /// Indicates that the marked parameter or method is a path to a file or folder of the project
+    /// </summary>
+    [AttributeUsage(AttributeTargets.Parameter)]
+    public class PathReferenceAttribute : Attribute
+    {
+    }
+
+    /// <summary>
     /// Indicates that the marked argument should be the name of one of the parameters of the calling method
     /// </summary>
     [AttributeUsage(AttributeTargets.Parameter, AllowMultiple = false, Inherited = true)]
