@@ -36,6 +36,15 @@ namespace SdaWindowsClient
 
         void SdaConnectControl_Loaded(object sender, RoutedEventArgs e)
         {
+            // The password stays in the PasswordBox; the view model reads and fills it through these.
+            var connectViewModel = (ViewModels.SdaConnectViewModel)SdaConnectControl.DataContext;
+            connectViewModel.PasswordRetriever = () => passwordBox.Password;
+            connectViewModel.PasswordSetter = password => passwordBox.Password = password;
+        }
+
+        void OpenConnectorWebPage_Click(object sender, RoutedEventArgs e)
+        {
+            ((ViewModels.SdaConnectViewModel)SdaConnectControl.DataContext).OpenConnectorWebPage();
         }
     }
 }

@@ -37,7 +37,7 @@ namespace SdaWindowsClient.ViewModels
            new TcpPortWithDisplayName(80, "HTTP"),
            new TcpPortWithDisplayName(443, "HTTPS"),
            new TcpPortWithDisplayName(22, "SSH"),
-           new TcpPortWithDisplayName(21, "Telnet"),
+           new TcpPortWithDisplayName(23, "Telnet"),
            new TcpPortWithDisplayName(3389, "RDP")
     };
 
