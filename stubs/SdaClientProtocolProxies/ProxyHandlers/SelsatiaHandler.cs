@@ -1,5 +1,5 @@
 // Replaces the maker's SdaClientProtocolProxies.ProxyHandlers.SelsatiaHandler: publishes the
-// connector's S1 server (from the stand-in service of LibSdaClient) on the same port of this PC.
+// connector's S1 server (from the stand-in service of LibSdaClient) on a free local port of this PC.
 using System;
 using System.Linq;
 
@@ -38,7 +38,7 @@ namespace SdaClientProtocolProxies.ProxyHandlers
             try
             {
                 var (host, port) = TcpForwarder.SplitHostPort(server[2]);
-                _forwarder = new TcpForwarder(port, host, port, "S1", _notifications);
+                _forwarder = new TcpForwarder(0, host, port, "S1", _notifications);
                 ConnectionInfo = _forwarder.Details;
             }
             catch (Exception ex)
