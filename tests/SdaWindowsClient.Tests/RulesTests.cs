@@ -35,6 +35,7 @@ namespace SdaWindowsClient.Tests
             };
             foreach (var pair in disconnectTexts)
             {
+                Assert.False(string.IsNullOrEmpty(pair.Value));
                 Assert.Equal(pair.Value, pair.Key.GetErrorTextForDisconnectReason());
             }
 
@@ -52,9 +53,9 @@ namespace SdaWindowsClient.Tests
             };
             foreach (var pair in connectTexts)
             {
+                Assert.False(string.IsNullOrEmpty(pair.Value));
                 Assert.Equal(pair.Value, pair.Key.GetErrorTextForConnectResult(true));
             }
-            Assert.All(connectTexts.Values, text => Assert.False(string.IsNullOrEmpty(text)));
         }
 
         [Fact]
