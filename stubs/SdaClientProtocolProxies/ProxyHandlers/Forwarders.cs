@@ -3,7 +3,6 @@
 // passes the traffic straight to the far end, and reports its connections while they are open.
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading.Tasks;
