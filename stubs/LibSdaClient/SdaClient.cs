@@ -5,14 +5,19 @@
 //   connector <id> <online|offline> <address of the network behind it> <version> <name>
 //   knx <connector id> <ip>:<port> <individual address> <sda|other> <name>
 //   s1 <connector id> <host>:<port>
+//   drop <connector id> <seconds> <reason>
 // An "sda" KNX IP device is the connector's own tunneling server. Once connected, the connector
-// answers UDP telegrams on this machine for the latency test. It never drops a connection by itself.
+// answers UDP telegrams on this machine for the latency test. With a drop line, a connection to that
+// connector ends that many seconds after Connect returned Ok: the connector stops answering and
+// OnDisconnectHandler is raised once with the reason, a DisconnectReason name. Dispose before then
+// cancels the drop.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using System.Threading.Tasks;
 using log4net;
 using log4net.Core;
@@ -51,17 +56,16 @@ namespace LibSdaClient
 
         public delegate void DisconnectHandler(DisconnectReason reason);
 
-#pragma warning disable 67 // the stand-in service never drops a connection by itself
         public event DisconnectHandler OnDisconnectHandler;
-#pragma warning restore 67
 
         private static readonly ILog Log = LogManager.GetLogger("LibSdaClient");
 
-        private static readonly Dictionary<string, int> FieldCounts = new Dictionary<string, int> { { "account", 4 }, { "connector", 6 }, { "knx", 6 }, { "s1", 3 } };
+        private static readonly Dictionary<string, int> FieldCounts = new Dictionary<string, int> { { "account", 4 }, { "connector", 6 }, { "knx", 6 }, { "s1", 3 }, { "drop", 4 } };
 
         private readonly List<string[]> _lines;
         private string[] _connector;
         private UdpClient _echo;
+        private CancellationTokenSource _drop;
 
         public SdaClient(string config, string applicationId)
         {
@@ -69,7 +73,8 @@ namespace LibSdaClient
                 .Select(l => l.Split(new[] { ' ', '\t' }, 6, StringSplitOptions.RemoveEmptyEntries)).ToList();
             foreach (var line in _lines)
             {
-                if (!FieldCounts.TryGetValue(line[0], out int count) || line.Length < count)
+                if (!FieldCounts.TryGetValue(line[0], out int count) || line.Length < count
+                    || line[0] == "drop" && !(uint.TryParse(line[2], out _) && Enum.IsDefined(typeof(DisconnectReason), line[3])))
                 {
                     throw new FormatException("invalid line in the client configuration: " + string.Join(" ", line));
                 }
@@ -89,10 +94,10 @@ namespace LibSdaClient
 
         public HostResolver Resolver { get; } = new HostResolver();
 
-        internal IPEndPoint EchoEndpoint => (IPEndPoint)_echo.Client.LocalEndPoint;
+        internal IPEndPoint EchoEndpoint { get; private set; }
 
         /// <summary>
-        /// The connected connector's lines of one kind ("knx" or "s1").
+        /// The connected connector's lines of one kind ("knx", "s1" or "drop").
         /// </summary>
         internal IEnumerable<string[]> ConnectorEntries(string kind)
         {
@@ -144,10 +149,29 @@ namespace LibSdaClient
 
             _connector = connector;
             _echo = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+            EchoEndpoint = (IPEndPoint)_echo.Client.LocalEndPoint;
             var echo = _echo;
             Task.Run(() => Echo(echo));
             Log.InfoFormat("connected to {0}", DisguiseServiceId(ServiceId));
+            var drop = ConnectorEntries("drop").FirstOrDefault();
+            if (drop != null)
+            {
+                _drop = new CancellationTokenSource();
+                var reason = (DisconnectReason)Enum.Parse(typeof(DisconnectReason), drop[3]);
+                Task.Delay(TimeSpan.FromSeconds(uint.Parse(drop[2])), _drop.Token)
+                    .ContinueWith(t => Drop(echo, reason), TaskContinuationOptions.OnlyOnRanToCompletion);
+            }
             return ConnectResult.Ok;
+        }
+
+        /// <summary>
+        /// The service ends the connection: runs on a pool thread, as a drop from the service arrives.
+        /// </summary>
+        private void Drop(UdpClient echo, DisconnectReason reason)
+        {
+            echo.Close();
+            Log.InfoFormat("connection dropped by the service: {0}", reason);
+            OnDisconnectHandler?.Invoke(reason);
         }
 
         private static void Echo(UdpClient echo)
@@ -183,6 +207,8 @@ namespace LibSdaClient
             {
                 Log.InfoFormat("connection to {0} closed", DisguiseServiceId(ServiceId));
             }
+            _drop?.Cancel();
+            _drop = null;
             _echo?.Close();
             _echo = null;
             _connector = null;
