@@ -111,7 +111,7 @@ namespace SdaWindowsClient.ViewModels
         {
           // Message boxes are off, so unattended retries fail silently and the timer keeps
           // running.
-          var flag = PerformConnectAndShowError(() => _sdaClient.Connect(_selectedService.Info.ServiceId, _userName, PasswordRetriever(), (uint)GlobalSettings.SdaTimeout.TotalMilliseconds), "Reconnect", false, false);
+          var flag = PerformConnectAndShowError(() => _quickConnected ? _sdaClient.Connect(_connectedService.ToString(), (uint)GlobalSettings.SdaTimeout.TotalMilliseconds) : _sdaClient.Connect(_selectedService.Info.ServiceId, _userName, PasswordRetriever(), (uint)GlobalSettings.SdaTimeout.TotalMilliseconds), "Reconnect", _quickConnected, false);
           if (flag)
           {
             // Stopping first clears _autoReconnectActive, so the text set by InitActiveConnection
