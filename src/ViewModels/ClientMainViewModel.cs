@@ -182,7 +182,10 @@ namespace SdaWindowsClient.ViewModels
         {
             get
             {
-                return _connectionLog.ToString();
+                lock (_connectionLog)
+                {
+                    return _connectionLog.ToString();
+                }
             }
         }
 
@@ -210,7 +213,9 @@ namespace SdaWindowsClient.ViewModels
                 return;
             }
 
-            if (_controlCenterViewModel != null && !_controlCenterViewModel.Equals(ControlCenterViewModel))
+            // Only an exposed control center holds proxies. Disposing any other would only run its
+            // after-disconnect command.
+            if (_controlCenterViewModel != null && _controlCenterViewModel.IsUnexposePossible)
             {
                 _controlCenterViewModel.Dispose();
                 _controlCenterViewModel = null;
