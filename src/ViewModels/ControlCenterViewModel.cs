@@ -161,7 +161,8 @@ namespace SdaWindowsClient.ViewModels
 
     /// <summary>
     /// Runs on the UI thread with the main window disabled. The finally block re-enables it even if
-    /// a handler throws. In that case _exposed stays false.
+    /// a handler throws. In that case _exposed stays false, and the handlers already started are
+    /// disposed again.
     /// </summary>
     void DoExpose()
     {
@@ -220,6 +221,11 @@ namespace SdaWindowsClient.ViewModels
         if (!string.IsNullOrEmpty(etsHandlerErrorMessage))
           MessageBox.Show(etsHandlerErrorMessage, Resources.ProductName, MessageBoxButton.OK, MessageBoxImage.Error);
       }
+      catch
+      {
+        DoUnexpose();
+        throw;
+      }
       finally
       {
         Application.Current.MainWindow.IsEnabled = true;
@@ -255,6 +261,10 @@ namespace SdaWindowsClient.ViewModels
         string errorMessage = string.Format(Resources.FailedToStartProcess, filename, ex.Message);
         ExtCmdErrorInfo = errorMessage;
         _addLineToConnectionLog(errorMessage);
+      }
+      finally
+      {
+        proc.Dispose();
       }
     }
 
@@ -417,7 +427,7 @@ namespace SdaWindowsClient.ViewModels
           return null;
 
         string message = string.Format(Resources.KnxIpDevicesFound, deviceCount);
-        if (_etsClientHandler.Devices.First().UsesOptimizedKnx)
+        if (_etsClientHandler.Devices.First(d => d.IsPublished).UsesOptimizedKnx)
           message += " (" + Resources.OptimizedKnx + ")";
         return message;
       }
