@@ -133,13 +133,13 @@ namespace SdaWindowsClient.ViewModels
 
         _connection = value;
 
-        // Teardown only runs if something is exposed. A null connection with nothing exposed just
-        // refreshes the bindings.
+        // Teardown only runs if something is exposed. A null or broken connection with nothing exposed
+        // just refreshes the bindings.
         if ((_connection == null || _connection.Client == null) && _exposed)
         {
           DoUnexpose();
         }
-        else if (_connection != null)
+        else if (_connection != null && _connection.Client != null)
         {
           // Expose is queued at Background priority, so it runs after the current dispatcher work
           // rather than inside the setter. IsEditable turns false at once, before the expose runs.
