@@ -111,8 +111,7 @@ namespace SdaWindowsClient.ViewModels
         {
           // Message boxes are off, so unattended retries fail silently and the timer keeps
           // running.
-          var flag = PerformConnectAndShowError(() => _quickConnected ? _sdaClient.Connect(_connectedService.ToString(), (uint)GlobalSettings.SdaTimeout.TotalMilliseconds) : _sdaClient.Connect(_selectedService.Info.ServiceId, _userName, PasswordRetriever(), (uint)GlobalSettings.SdaTimeout.TotalMilliseconds), "Reconnect", _quickConnected, false);
-          if (flag)
+          if (PerformConnectAndShowError(() => _quickConnected ? _sdaClient.Connect(_connectedService.ToString(), (uint)GlobalSettings.SdaTimeout.TotalMilliseconds) : _sdaClient.Connect(_selectedService.Info.ServiceId, _userName, PasswordRetriever(), (uint)GlobalSettings.SdaTimeout.TotalMilliseconds), "Reconnect", _quickConnected, false))
           {
             // Stopping first clears _autoReconnectActive, so the text set by InitActiveConnection
             // turns green instead of red.
@@ -533,9 +532,9 @@ namespace SdaWindowsClient.ViewModels
             text.Append(" - ");
             // One summary entry per proxy type: two entries of type A and one of type B give
             // counts 2 and 1.
-            foreach (var i in _openProxyInfoList.GroupBy(i => i.Type))
+            foreach (var typeGroup in _openProxyInfoList.GroupBy(i => i.Type))
             {
-              text.AppendFormat(Properties.Resources.XActiveConnectionsOfTypeY, i.Count(), i.First().Type);
+              text.AppendFormat(Properties.Resources.XActiveConnectionsOfTypeY, typeGroup.Count(), typeGroup.First().Type);
             }
           }
           else
@@ -559,11 +558,11 @@ namespace SdaWindowsClient.ViewModels
         {
           if (_openProxyInfoList.Count > 0)
           {
-            foreach (var i in _openProxyInfoList.GroupBy(i => i.Type))
+            foreach (var typeGroup in _openProxyInfoList.GroupBy(i => i.Type))
             {
-              foreach (var j in i)
+              foreach (var info in typeGroup)
               {
-                text.AppendLine(string.Format("{0} - {1}", j.Type, j.Details));
+                text.AppendLine(string.Format("{0} - {1}", info.Type, info.Details));
               }
             }
           }
