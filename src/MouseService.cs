@@ -53,10 +53,9 @@ namespace SdaWindowsClient
                 Mouse.OverrideCursor = _cursor;
 
                 // after finishing all layouts or things changing cursor, remove the override completely (i.e. show the mouse at the new location at once)
-                var app = Application.Current;
                 // Runs after pending layout work. It clears any override completely, including one
                 // just restored for an enclosing scope.
-                app?.Dispatcher.BeginInvoke(
+                Application.Current?.Dispatcher.BeginInvoke(
                     new Action(() => Mouse.OverrideCursor = null),
                     System.Windows.Threading.DispatcherPriority.ApplicationIdle
                 );

@@ -135,8 +135,7 @@ namespace SdaWindowsClient.ViewModels
             }
             if (ControlCenterViewModel != null && propertyChangedEventArgs.PropertyName == "ActiveConnection")
             {
-                ActiveConnection activeConnection = _connectViewModel.ActiveConnection;
-                ControlCenterViewModel.ActiveConnection = activeConnection;
+                ControlCenterViewModel.ActiveConnection = _connectViewModel.ActiveConnection;
             }
         }
 
