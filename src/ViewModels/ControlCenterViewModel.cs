@@ -474,15 +474,15 @@ namespace SdaWindowsClient.ViewModels
         sb.AppendLine(Resources.SucessfullyStartedSelsatiaConnection);
         sb.AppendLine();
 
-        var s = _selsatiaHandler.ConnectionInfo;
+        var connectionInfo = _selsatiaHandler.ConnectionInfo;
 
-        if (string.IsNullOrEmpty(s))
+        if (string.IsNullOrEmpty(connectionInfo))
         {
           sb.AppendLine(string.Format("- {0} - ", Resources.None));
         }
         else
         {
-          sb.AppendLine(s);
+          sb.AppendLine(connectionInfo);
         }
 
         return sb.ToString();
